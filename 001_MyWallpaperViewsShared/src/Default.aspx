@@ -1,0 +1,5 @@
+<%@ Page Language="C#" MasterPageFile="~/Site.Master" %>
+<asp:Content ContentPlaceHolderID="TitleContent" runat="server">MyWallpaper</asp:Content>
+<asp:Content ContentPlaceHolderID="MainContent" runat="server">
+    <h1>Wallpapers for everyone</h1>
+</asp:Content>
