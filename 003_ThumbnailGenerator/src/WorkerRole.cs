@@ -47,6 +47,13 @@ namespace ThumbnailGenerator
             }
         }
 
+        public override bool OnStart()
+        {
+            RoleEnvironment.Changing += RoleEnvironmentChanging;
+            CloudStorageAccount.SetConfigurationSettingPublisher(OldMethod);
+            return base.OnStart();
+        }
+
         public override void Run()
         {
             CloudStorageAccount storageAccount = CloudStorageAccount.FromConfigurationSetting("DataConnectionString");
