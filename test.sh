@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds everything and runs the tests: installs Mono and Azurite when missing, runs Azurite meanwhile.
+# Builds and tests everything, with Azurite running meanwhile.
 set -e
 cd "$(dirname "$0")"
 if ! dpkg -s mono-complete libgdiplus >/dev/null 2>&1; then
@@ -11,4 +11,5 @@ node_modules/.bin/azurite --silent --skipApiVersionCheck --disableTelemetry --lo
 azurite=$!
 trap 'kill $azurite' EXIT
 until (: </dev/tcp/127.0.0.1/10000 && : </dev/tcp/127.0.0.1/10001) 2>/dev/null; do sleep 1; done
-dotnet test MyWallpaper.slnx
+dotnet build MyWallpaper.slnx
+dotnet test MyWallpaper.slnx --no-build

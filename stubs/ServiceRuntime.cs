@@ -15,10 +15,7 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
 {
     public abstract class RoleEntryPoint
     {
-        public virtual bool OnStart()
-        {
-            return true;
-        }
+        public virtual bool OnStart() => true;
 
         public abstract void Run();
     }
@@ -35,10 +32,7 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
             return setting.Attribute("value").Value;
         }
 
-        public static void RequestRecycle()
-        {
-            Environment.Exit(0);
-        }
+        public static void RequestRecycle() => Environment.Exit(0);
     }
 
     public class RoleEnvironmentChangingEventArgs : CancelEventArgs

@@ -17,15 +17,9 @@ namespace Microsoft.WindowsAzure
         private static Action<string, Func<string, bool>> publisher;
         private string connectionString;
 
-        public static CloudStorageAccount Parse(string connectionString)
-        {
-            return new CloudStorageAccount { connectionString = connectionString };
-        }
+        public static CloudStorageAccount Parse(string connectionString) => new CloudStorageAccount { connectionString = connectionString };
 
-        public static void SetConfigurationSettingPublisher(Action<string, Func<string, bool>> configurationSettingPublisher)
-        {
-            publisher = configurationSettingPublisher;
-        }
+        public static void SetConfigurationSettingPublisher(Action<string, Func<string, bool>> configurationSettingPublisher) => publisher = configurationSettingPublisher;
 
         public static CloudStorageAccount FromConfigurationSetting(string settingName)
         {
@@ -36,15 +30,9 @@ namespace Microsoft.WindowsAzure
             return account;
         }
 
-        public CloudBlobClient CreateCloudBlobClient()
-        {
-            return new CloudBlobClient { Service = new BlobServiceClient(connectionString) };
-        }
+        public CloudBlobClient CreateCloudBlobClient() => new CloudBlobClient { Service = new BlobServiceClient(connectionString) };
 
-        public CloudQueueClient CreateCloudQueueClient()
-        {
-            return new CloudQueueClient { Service = new QueueServiceClient(connectionString) };
-        }
+        public CloudQueueClient CreateCloudQueueClient() => new CloudQueueClient { Service = new QueueServiceClient(connectionString) };
     }
 }
 
@@ -58,30 +46,18 @@ namespace Microsoft.WindowsAzure.StorageClient
     {
         internal BlobServiceClient Service;
 
-        public CloudBlobContainer GetContainerReference(string containerAddress)
-        {
-            return new CloudBlobContainer { Container = Service.GetBlobContainerClient(containerAddress) };
-        }
+        public CloudBlobContainer GetContainerReference(string containerAddress) => new CloudBlobContainer { Container = Service.GetBlobContainerClient(containerAddress) };
     }
 
     public class CloudBlobContainer
     {
         internal BlobContainerClient Container;
 
-        public bool CreateIfNotExist()
-        {
-            return Container.CreateIfNotExists() != null;
-        }
+        public bool CreateIfNotExist() => Container.CreateIfNotExists() != null;
 
-        public IEnumerable<IListBlobItem> ListBlobs()
-        {
-            return Container.GetBlobs().Select(item => GetBlobReference(item.Name));
-        }
+        public IEnumerable<IListBlobItem> ListBlobs() => Container.GetBlobs().Select(item => GetBlobReference(item.Name));
 
-        public CloudBlob GetBlobReference(string blobAddress)
-        {
-            return new CloudBlob { Blob = Container.GetBlobClient(blobAddress) };
-        }
+        public CloudBlob GetBlobReference(string blobAddress) => new CloudBlob { Blob = Container.GetBlobClient(blobAddress) };
 
         public BlobContainerPermissions GetPermissions()
         {
@@ -89,10 +65,7 @@ namespace Microsoft.WindowsAzure.StorageClient
             return new BlobContainerPermissions { PublicAccess = publicAccess };
         }
 
-        public void SetPermissions(BlobContainerPermissions permissions)
-        {
-            Container.SetAccessPolicy((PublicAccessType)permissions.PublicAccess);
-        }
+        public void SetPermissions(BlobContainerPermissions permissions) => Container.SetAccessPolicy((PublicAccessType)permissions.PublicAccess);
     }
 
     // in the order of PublicAccessType
@@ -124,20 +97,11 @@ namespace Microsoft.WindowsAzure.StorageClient
         internal BlobClient Blob;
         public readonly BlobProperties Properties = new BlobProperties();
 
-        public Uri Uri
-        {
-            get { return Blob.Uri; }
-        }
+        public Uri Uri => Blob.Uri;
 
-        public void DownloadToFile(string fileName)
-        {
-            Blob.DownloadTo(fileName);
-        }
+        public void DownloadToFile(string fileName) => Blob.DownloadTo(fileName);
 
-        public void DownloadToStream(Stream target)
-        {
-            Blob.DownloadTo(target);
-        }
+        public void DownloadToStream(Stream target) => Blob.DownloadTo(target);
 
         public void UploadFromStream(Stream source)
         {
@@ -150,20 +114,14 @@ namespace Microsoft.WindowsAzure.StorageClient
     {
         internal QueueServiceClient Service;
 
-        public CloudQueue GetQueueReference(string queueAddress)
-        {
-            return new CloudQueue { Queue = Service.GetQueueClient(queueAddress) };
-        }
+        public CloudQueue GetQueueReference(string queueAddress) => new CloudQueue { Queue = Service.GetQueueClient(queueAddress) };
     }
 
     public class CloudQueue
     {
         internal QueueClient Queue;
 
-        public bool CreateIfNotExist()
-        {
-            return Queue.CreateIfNotExists() != null;
-        }
+        public bool CreateIfNotExist() => Queue.CreateIfNotExists() != null;
 
         public CloudQueueMessage GetMessage(TimeSpan visibilityTimeout)
         {
@@ -171,19 +129,13 @@ namespace Microsoft.WindowsAzure.StorageClient
             return message == null ? null : new CloudQueueMessage { Message = message };
         }
 
-        public void DeleteMessage(CloudQueueMessage message)
-        {
-            Queue.DeleteMessage(message.Message.MessageId, message.Message.PopReceipt);
-        }
+        public void DeleteMessage(CloudQueueMessage message) => Queue.DeleteMessage(message.Message.MessageId, message.Message.PopReceipt);
     }
 
     public class CloudQueueMessage
     {
         internal QueueMessage Message;
 
-        public string AsString
-        {
-            get { return Message.Body.ToString(); }
-        }
+        public string AsString => Message.Body.ToString();
     }
 }

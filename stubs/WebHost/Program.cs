@@ -1,5 +1,4 @@
-// Stand-in for a web server (IIS): renders one page of the web root (the folder above this exe's bin/)
-// through Mono's ASP.NET to standard output.
+// Stand-in for a web server: renders a page of the web root (above this bin/) through Mono's ASP.NET to standard output.
 using System;
 using System.IO;
 using System.Web;
@@ -9,17 +8,12 @@ namespace WebHost
 {
     public class Program : MarshalByRefObject
     {
-        public void Render(string page)
-        {
-            HttpRuntime.ProcessRequest(new SimpleWorkerRequest(page, "", Console.Out));
-            Console.Out.Flush();
-        }
+        public void Render(string page) => HttpRuntime.ProcessRequest(new SimpleWorkerRequest(page, "", Console.Out));
 
         static void Main(string[] args)
         {
-            var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
-            var host = (Program)ApplicationHost.CreateApplicationHost(typeof(Program), "/", root);
-            host.Render(args[0]);
+            var root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/..");
+            ((Program)ApplicationHost.CreateApplicationHost(typeof(Program), "/", root)).Render(args[0]);
         }
     }
 }
