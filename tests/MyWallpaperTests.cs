@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using Azure.Storage.Blobs;
@@ -16,14 +18,15 @@ namespace MyWallpaper.Tests
 {
     public class MyWallpaperTests
     {
-        private static readonly BlobContainerClient Wallpapers = new BlobContainerClient("UseDevelopmentStorage=true", "wallpapers");
+        private const string Storage = "UseDevelopmentStorage=true";
+        private static readonly BlobContainerClient Wallpapers = new BlobContainerClient(Storage, "wallpapers");
 
         private static string UploadPng(int width, int height)
         {
             var name = Guid.NewGuid() + ".png";
             var stream = new MemoryStream();
             new Bitmap(width, height).Save(stream, ImageFormat.Png);
-            stream.Seek(0, SeekOrigin.Begin);
+            stream.Position = 0;
             Wallpapers.CreateIfNotExists();
             Wallpapers.UploadBlob(name, stream);
             return name;
@@ -31,51 +34,54 @@ namespace MyWallpaper.Tests
 
         private static void WaitFor(Func<bool> condition)
         {
-            for (var i = 0; i < 30 && !condition(); i++)
-                Thread.Sleep(1000);
-            Assert.True(condition());
+            for (var i = 0; !condition(); i++)
+            {
+                Assert.True(i < 300);
+                Thread.Sleep(100);
+            }
         }
 
-        private static ProcessStartInfo Mono(string exe, string workingDirectory)
+        private static void AssertImage(Image image, ImageFormat format, Size size)
         {
-            return new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = workingDirectory };
+            Assert.Equal(format, image.RawFormat);
+            Assert.Equal(size, image.Size);
+        }
+
+        private static Process Mono(string exe, string arguments, string folder)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = folder };
+            start.EnvironmentVariables["HOME"] = start.EnvironmentVariables["TMPDIR"] = folder;
+            return Process.Start(start);
         }
 
         [Fact]
-        public void ContentPageFillsTheMasterPagesTitleAndBody()
+        public void ContentPageFillsTheMasterPage()
         {
-            var start = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_MyWallpaperViewsShared/src/bin/WebHost.exe"), ".");
-            start.Arguments += " Default.aspx";
-            var page = Process.Start(start).StandardOutput.ReadToEnd();
+            var page = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_MyWallpaperViewsShared/src/bin/WebHost.exe"), "Default.aspx", Path.GetTempPath()).StandardOutput.ReadToEnd();
             Assert.Matches(@"<title>\s*MyWallpaper\s*</title>", page);
             Assert.Matches(@"<body>\s*<h1>Wallpapers for everyone</h1>\s*</body>", page);
         }
 
         [Fact]
-        public void QueuedWallpapersGetThumbnailsOfAtMost128Pixels()
+        public void QueuedWallpapersGetThumbnails()
         {
-            var queue = new QueueClient("UseDevelopmentStorage=true", "incoming");
+            var queue = new QueueClient(Storage, "incoming");
             queue.CreateIfNotExists();
-            var landscape = UploadPng(300, 200);
-            var portrait = UploadPng(200, 300);
-            queue.SendMessage(landscape);
-            queue.SendMessage(portrait);
-
+            var names = new[] { UploadPng(300, 200), UploadPng(200, 300) };
+            queue.SendMessage(names[0]);
+            queue.SendMessage(names[1]);
             var role = new WorkerRole();
             Assert.True(role.OnStart());
             new Thread(role.Run) { IsBackground = true }.Start();
 
-            var thumbnails = new BlobContainerClient("UseDevelopmentStorage=true", "thumbnails");
-            foreach (var expected in new[] { Tuple.Create(landscape, new Size(128, 85)), Tuple.Create(portrait, new Size(85, 128)) })
+            var thumbnails = new BlobContainerClient(Storage, "thumbnails");
+            for (var n = 0; n < 2; n++)
             {
-                var blob = thumbnails.GetBlobClient(expected.Item1);
+                var blob = thumbnails.GetBlobClient(names[n]);
                 WaitFor(() => blob.Exists().Value);
                 var properties = blob.GetProperties().Value;
-                Assert.Equal("image/jpeg", properties.ContentType);
-                Assert.Equal("public, max-age=31556926", properties.CacheControl);
-                var image = Image.FromStream(blob.DownloadContent().Value.Content.ToStream());
-                Assert.Equal(ImageFormat.Jpeg, image.RawFormat);
-                Assert.Equal(expected.Item2, image.Size);
+                Assert.Equal("image/jpeg; public, max-age=31556926", properties.ContentType + "; " + properties.CacheControl);
+                AssertImage(Image.FromStream(blob.OpenRead()), ImageFormat.Jpeg, n == 0 ? new Size(128, 85) : new Size(85, 128));
             }
             WaitFor(() => queue.GetProperties().Value.ApproximateMessagesCount == 0);
             Assert.Equal(PublicAccessType.BlobContainer, Wallpapers.GetAccessPolicy().Value.BlobPublicAccess);
@@ -83,17 +89,45 @@ namespace MyWallpaper.Tests
         }
 
         [Fact]
-        public void ChangingSettingsAsksForRestart()
+        public void ChangingSettingsAskForRestart()
         {
             new WorkerRole().OnStart();
-            var changing = (EventHandler<RoleEnvironmentChangingEventArgs>)typeof(RoleEnvironment)
-                .GetField("Changing", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var changing = (Delegate)typeof(RoleEnvironment).GetField("Changing", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             var settingChange = new RoleEnvironmentChangingEventArgs { Changes = new[] { new RoleEnvironmentConfigurationSettingChange() } };
             var noChange = new RoleEnvironmentChangingEventArgs { Changes = new RoleEnvironmentChange[0] };
-            changing(null, settingChange);
-            changing(null, noChange);
-            Assert.True(settingChange.Cancel);
-            Assert.False(noChange.Cancel);
+            changing.DynamicInvoke(null, settingChange);
+            changing.DynamicInvoke(null, noChange);
+            Assert.True(settingChange.Cancel && !noChange.Cancel);
+        }
+
+        [Fact]
+        public void ListenerMirrorsWallpapersAndSetsTheChosenOne()
+        {
+            var names = new[] { UploadPng(30, 20), UploadPng(20, 30) };
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), names[0])).FullName;
+            var desktopKey = Directory.CreateDirectory(Path.Combine(folder, ".mono/registry/CurrentUser/control panel/desktop")).FullName;
+            var listener = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("tests", "002_MyWallpaperLocalListener"), "MyWallpaperLocalListener.exe"), "", folder);
+            try
+            {
+                WaitFor(() => listener.StandardOutput.ReadLine().StartsWith("Listening at"));
+                WaitFor(() => names.All(name => File.Exists(Path.Combine(folder, "wallpapers", name))));
+                var address = "http://localhost:8080/ChangeWallpaper/SetWallpaper?id=";
+                for (var n = 0; n < 2; n++)
+                {
+                    Assert.Matches("to " + names[n] + @"\. .* annoyer #" + n + " ", new WebClient().DownloadString(address + names[n]));
+                    AssertImage(Image.FromFile(Path.Combine(folder, "wallpaper.bmp")), ImageFormat.Bmp, n == 0 ? new Size(30, 20) : new Size(20, 30));
+                }
+                var values = Path.Combine(desktopKey, "values.xml");
+                WaitFor(() => File.Exists(values));
+                Assert.Matches(@"""WallpaperStyle""\s*type=""string"">2<", File.ReadAllText(values));
+                Assert.Matches(@"""TileWallpaper""\s*type=""string"">0<", File.ReadAllText(values));
+                Assert.Equal(WebExceptionStatus.ProtocolError, Assert.Throws<WebException>(() => new WebClient().DownloadString(address + "../x.png")).Status);
+            }
+            finally
+            {
+                listener.Kill();
+            }
+            Assert.Contains("Desktop wallpaper: " + Path.Combine(folder, "wallpaper.bmp"), listener.StandardOutput.ReadToEnd());
         }
     }
 }

@@ -25,10 +25,10 @@ namespace MyWallpaperLocalListener
                                {
                                    foreach (IListBlobItem i in container.ListBlobs())
                                    {
-                                       if (!File.Exists("wallpapers\\" + i.Uri.Segments.Last()))
+                                       if (!File.Exists(Path.Combine("wallpapers", i.Uri.Segments.Last())))
                                        {
                                            Console.WriteLine("Downloading " + i.Uri.Segments.Last());
-                                           ((CloudBlob)i).DownloadToFile("wallpapers\\" + i.Uri.Segments.Last());
+                                           ((CloudBlob)i).DownloadToFile(Path.Combine("wallpapers", i.Uri.Segments.Last()));
                                        }
                                    }
 

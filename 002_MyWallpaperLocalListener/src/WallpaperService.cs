@@ -28,7 +28,7 @@ namespace MyWallpaperLocalListener
             WebOperationContext.Current.OutgoingResponse.ContentType = "text/plain";
             
             var wallpaperFolder = Path.GetFullPath("wallpapers") + Path.DirectorySeparatorChar;
-            var contentSourceUrl = Path.GetFullPath("wallpapers\\" + id.ToString());
+            var contentSourceUrl = Path.GetFullPath(Path.Combine("wallpapers", id.ToString()));
             if (!IsInsideFolder(contentSourceUrl, wallpaperFolder))
                 throw new WebFaultException(HttpStatusCode.BadRequest);
             contentSourceUrl = contentSourceUrl.ToString().Replace(" ", "%20");

@@ -1,0 +1,12 @@
+// Stand-in for WebFaultException, which Mono's System.ServiceModel.Web lacks: a fault carrying the status's name.
+using System.Net;
+
+namespace System.ServiceModel.Web
+{
+    public class WebFaultException : FaultException
+    {
+        public WebFaultException(HttpStatusCode statusCode) : base(statusCode.ToString())
+        {
+        }
+    }
+}
