@@ -1,5 +1,4 @@
 #!/usr/bin/env bash
-# Builds and tests everything, with Azurite running meanwhile.
 set -e
 cd "$(dirname "$0")"
 if ! dpkg -s mono-complete libgdiplus >/dev/null 2>&1; then

@@ -1,5 +1,4 @@
-// Stand-in for the Service Bus relay: no relay ends TLS here and Mono's WCF can't listen on https,
-// so the address is plain http at the namespace.
+// Stand-in for the Service Bus relay: plain http at the namespace, as Mono's WCF can't listen on https.
 using System;
 
 namespace Microsoft.ServiceBus

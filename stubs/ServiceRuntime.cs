@@ -1,5 +1,5 @@
-// Stand-in for the Azure fabric's role runtime: settings come from ServiceConfiguration.cscfg beside the program.
-// Nothing here pushes new configuration, so Changing and Changed are never raised; RequestRecycle ends the process.
+// Stand-in for the Azure role runtime: settings from ServiceConfiguration.cscfg beside the program;
+// nothing raises Changing or Changed; RequestRecycle ends the process.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

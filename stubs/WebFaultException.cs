@@ -1,4 +1,4 @@
-// Stand-in for WebFaultException, which Mono's System.ServiceModel.Web lacks: a fault carrying the status's name.
+// Stand-in for WebFaultException, missing from Mono: a fault carrying the status's name.
 using System.Net;
 
 namespace System.ServiceModel.Web

@@ -1,4 +1,4 @@
-// Stand-in for a web server: renders a page of the web root (above this bin/) through Mono's ASP.NET to standard output.
+// Stand-in for a web server: renders a page of the web root above this bin/ to standard output.
 using System;
 using System.IO;
 using System.Web;
