@@ -1,5 +1,4 @@
-// Stand-in for the old Azure SDK 1.x storage client (not on NuGet): the members that the project calls,
-// handing on to Azure.Storage.Blobs and Azure.Storage.Queues.
+// Stand-in for the old Azure SDK 1.x storage client: the called members, on Azure.Storage.Blobs and .Queues.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -59,11 +58,7 @@ namespace Microsoft.WindowsAzure.StorageClient
 
         public CloudBlob GetBlobReference(string blobAddress) => new CloudBlob { Blob = Container.GetBlobClient(blobAddress) };
 
-        public BlobContainerPermissions GetPermissions()
-        {
-            var publicAccess = (BlobContainerPublicAccessType)Container.GetAccessPolicy().Value.BlobPublicAccess;
-            return new BlobContainerPermissions { PublicAccess = publicAccess };
-        }
+        public BlobContainerPermissions GetPermissions() => new BlobContainerPermissions { PublicAccess = (BlobContainerPublicAccessType)Container.GetAccessPolicy().Value.BlobPublicAccess };
 
         public void SetPermissions(BlobContainerPermissions permissions) => Container.SetAccessPolicy((PublicAccessType)permissions.PublicAccess);
     }
@@ -137,5 +132,7 @@ namespace Microsoft.WindowsAzure.StorageClient
         internal QueueMessage Message;
 
         public string AsString => Message.Body.ToString();
+
+        public int DequeueCount => (int)Message.DequeueCount;
     }
 }

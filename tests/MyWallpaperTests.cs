@@ -68,6 +68,7 @@ namespace MyWallpaper.Tests
             var queue = new QueueClient(Storage, "incoming");
             queue.CreateIfNotExists();
             var names = new[] { UploadPng(300, 200), UploadPng(200, 300) };
+            queue.SendMessage(Guid.NewGuid() + ".png");
             queue.SendMessage(names[0]);
             queue.SendMessage(names[1]);
             var role = new WorkerRole();
@@ -83,7 +84,7 @@ namespace MyWallpaper.Tests
                 Assert.Equal("image/jpeg; public, max-age=31556926", properties.ContentType + "; " + properties.CacheControl);
                 AssertImage(Image.FromStream(blob.OpenRead()), ImageFormat.Jpeg, n == 0 ? new Size(128, 85) : new Size(85, 128));
             }
-            WaitFor(() => queue.GetProperties().Value.ApproximateMessagesCount == 0);
+            WaitFor(() => queue.GetProperties().Value.ApproximateMessagesCount == 1);
             Assert.Equal(PublicAccessType.BlobContainer, Wallpapers.GetAccessPolicy().Value.BlobPublicAccess);
             Assert.Equal(PublicAccessType.BlobContainer, thumbnails.GetAccessPolicy().Value.BlobPublicAccess);
         }

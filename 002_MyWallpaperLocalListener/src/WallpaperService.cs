@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Net;
@@ -41,6 +42,8 @@ namespace MyWallpaperLocalListener
 
             string filename = Path.Combine(Path.GetTempPath(), "wallpaper.bmp");
             backgroundImage.Save(filename, System.Drawing.Imaging.ImageFormat.Bmp);
+            backgroundImage.Dispose();
+            httpWebRequest.Dispose();
 
             Console.WriteLine(string.Format("[{0}] Wallpaper {1}", DateTime.Now, id));
             
@@ -53,7 +56,7 @@ namespace MyWallpaperLocalListener
             var message =
                 string.Format(
                     "You changed my wallpaper to {0}.  That was really annoying.  Please don't do it again.  You're annoyer #{1} since last start.",
-                    id, n++);
+                    id, Interlocked.Increment(ref n) - 1);
 
             return new MemoryStream(Encoding.ASCII.GetBytes(message));
 

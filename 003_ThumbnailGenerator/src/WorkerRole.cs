@@ -23,16 +23,18 @@ namespace ThumbnailGenerator
             if (bitmap.Width > bitmap.Height)
             {
                 width = 128;
-                height = 128 * bitmap.Height / bitmap.Width;
+                height = Math.Max(1, 128 * bitmap.Height / bitmap.Width);
             }
             else
             {
                 height = 128;
-                width = 128 * bitmap.Width / bitmap.Height;
+                width = Math.Max(1, 128 * bitmap.Width / bitmap.Height);
             }
 
             // Create new image at dimensions
             Bitmap thumbnail = new Bitmap(width, height);
+            using (bitmap)
+            using (thumbnail)
             using (Graphics graphic = Graphics.FromImage(thumbnail))
             {
                 graphic.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -70,7 +72,7 @@ namespace ThumbnailGenerator
             var wallpaperPermissions = wallpapers.GetPermissions();
             wallpaperPermissions.PublicAccess = BlobContainerPublicAccessType.Container;
             wallpapers.SetPermissions(wallpaperPermissions);
-            var thumbnailPermissions = wallpapers.GetPermissions();
+            var thumbnailPermissions = thumbnails.GetPermissions();
             thumbnailPermissions.PublicAccess = BlobContainerPublicAccessType.Container;
             thumbnails.SetPermissions(thumbnailPermissions);
 
@@ -84,14 +86,23 @@ namespace ThumbnailGenerator
                     CloudBlob wallpaperBlob = wallpapers.GetBlobReference(fileName);
                     CloudBlob thumbnailBlob = thumbnails.GetBlobReference(fileName);
 
-                    MemoryStream memoryStream = new MemoryStream();
-                    wallpaperBlob.DownloadToStream(memoryStream);
-                    memoryStream.Seek(0, SeekOrigin.Begin);
+                    try
+                    {
+                        MemoryStream memoryStream = new MemoryStream();
+                        wallpaperBlob.DownloadToStream(memoryStream);
+                        memoryStream.Seek(0, SeekOrigin.Begin);
 
-                    thumbnailBlob.Properties.ContentType = "image/jpeg";
-                    thumbnailBlob.Properties.CacheControl = "public, max-age=31556926";
-                    // Create thumbnail and write to Blob
-                    thumbnailBlob.UploadFromStream(CreateThumbnail(memoryStream));
+                        thumbnailBlob.Properties.ContentType = "image/jpeg";
+                        thumbnailBlob.Properties.CacheControl = "public, max-age=31556926";
+                        // Create thumbnail and write to Blob
+                        thumbnailBlob.UploadFromStream(CreateThumbnail(memoryStream));
+                    }
+                    catch (Exception)
+                    {
+                        // Let the message come back, unless it failed five times
+                        if (message.DequeueCount < 5)
+                            continue;
+                    }
 
                     // Remove message
                     queue.DeleteMessage(message);
