@@ -57,7 +57,7 @@ namespace MyWallpaper.Tests
         [Fact]
         public void ContentPageFillsTheMasterPage()
         {
-            var page = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../001_MyWallpaperViewsShared/src/bin/WebHost.exe"), "Default.aspx", Path.GetTempPath()).StandardOutput.ReadToEnd();
+            var page = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../MyWallpaper/bin/WebHost.exe"), "Default.aspx", Path.GetTempPath()).StandardOutput.ReadToEnd();
             Assert.Matches(@"<title>\s*MyWallpaper\s*</title>", page);
             Assert.Matches(@"<body>\s*<h1>Wallpapers for everyone</h1>\s*</body>", page);
         }
@@ -107,7 +107,7 @@ namespace MyWallpaper.Tests
             var names = new[] { UploadPng(30, 20), UploadPng(20, 30) };
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), names[0])).FullName;
             var desktopKey = Directory.CreateDirectory(Path.Combine(folder, ".mono/registry/CurrentUser/control panel/desktop")).FullName;
-            var listener = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("tests", "002_MyWallpaperLocalListener"), "MyWallpaperLocalListener.exe"), "", folder);
+            var listener = Mono(Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("tests", "MyWallpaperLocalListener"), "MyWallpaperLocalListener.exe"), "", folder);
             try
             {
                 WaitFor(() => listener.StandardOutput.ReadLine().StartsWith("Listening at"));
