@@ -29,21 +29,21 @@ namespace MyWallpaperLocalListener
             WebOperationContext.Current.OutgoingResponse.ContentType = "text/plain";
             
             var wallpaperFolder = Path.GetFullPath("wallpapers") + Path.DirectorySeparatorChar;
-            var contentSourceUrl = Path.GetFullPath(Path.Combine("wallpapers", id.ToString()));
+            var contentSourceUrl = Path.GetFullPath(Path.Combine("wallpapers", id));
             if (!IsInsideFolder(contentSourceUrl, wallpaperFolder))
                 throw new WebFaultException(HttpStatusCode.BadRequest);
-            contentSourceUrl = contentSourceUrl.ToString().Replace(" ", "%20");
-            contentSourceUrl = contentSourceUrl.ToString().Replace("visual%20studio%202010", "visual studio 2010");
-            var contentSourceUri = new Uri(contentSourceUrl.ToString());
+            contentSourceUrl = contentSourceUrl.Replace(" ", "%20");
+            contentSourceUrl = contentSourceUrl.Replace("visual%20studio%202010", "visual studio 2010");
+            var contentSourceUri = new Uri(contentSourceUrl);
             if (!contentSourceUri.IsFile || !IsInsideFolder(Path.GetFullPath(contentSourceUri.LocalPath), wallpaperFolder))
                 throw new WebFaultException(HttpStatusCode.BadRequest);
-            var httpWebRequest = new WebClient().OpenRead(contentSourceUri);
-            var backgroundImage = Image.FromStream(httpWebRequest);
+            var imageStream = new WebClient().OpenRead(contentSourceUri);
+            var backgroundImage = Image.FromStream(imageStream);
 
             string filename = Path.Combine(Path.GetTempPath(), "wallpaper.bmp");
             backgroundImage.Save(filename, System.Drawing.Imaging.ImageFormat.Bmp);
             backgroundImage.Dispose();
-            httpWebRequest.Dispose();
+            imageStream.Dispose();
 
             Console.WriteLine(string.Format("[{0}] Wallpaper {1}", DateTime.Now, id));
             
