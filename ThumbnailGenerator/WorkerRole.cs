@@ -52,7 +52,7 @@ namespace ThumbnailGenerator
         public override bool OnStart()
         {
             RoleEnvironment.Changing += RoleEnvironmentChanging;
-            CloudStorageAccount.SetConfigurationSettingPublisher(OldMethod);
+            CloudStorageAccount.SetConfigurationSettingPublisher(PublishConfigurationSetting);
             return base.OnStart();
         }
 
@@ -126,8 +126,8 @@ namespace ThumbnailGenerator
             }
         }
 
-        #region OldMethod
-        private static void OldMethod(string configName, Func<string, bool> configSetter)
+        #region PublishConfigurationSetting
+        private static void PublishConfigurationSetting(string configName, Func<string, bool> configSetter)
         {
             // Provide the configSetter with the initial value
             configSetter(RoleEnvironment.GetConfigurationSettingValue(configName));
